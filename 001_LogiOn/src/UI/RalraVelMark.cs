@@ -1,0 +1,12 @@
+using System.Drawing.Drawing2D;
+
+namespace LogiOn.UI;
+
+/// <summary>
+/// Selects which brand graphic is drawn: the emblem or the wordmark.
+/// </summary>
+internal enum RalraVelMark
+{
+    Emblem,
+    Wordmark,
+}
