@@ -300,7 +300,7 @@ public sealed class LicensingClient
             // Responses are capped at 32 KiB both by declared length and while reading, since the
             // length header may be absent or wrong.
             if (response.Content.Headers.ContentLength > 32 * 1024) throw new InvalidDataException("Response too large.");
-            await using var stream = await response.Content.ReadAsStreamAsync(timeout.Token);
+            using var stream = await response.Content.ReadAsStreamAsync(timeout.Token);
             using var bounded = new MemoryStream();
             var buffer = new byte[4096];
             int read;

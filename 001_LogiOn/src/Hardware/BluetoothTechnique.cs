@@ -223,7 +223,7 @@ public sealed class BluetoothTechnique : IKeepAwakeTechnique, IAsyncDisposable
                     "Waiting for the Bluetooth connection.",
                     "Connection hold is requested. Windows will connect when the dialpad is " +
                     "available. No active connection has been confirmed yet.",
-                    searching: true);
+                    Searching: true);
         }
         catch (OperationCanceledException)
         {
@@ -242,7 +242,7 @@ public sealed class BluetoothTechnique : IKeepAwakeTechnique, IAsyncDisposable
                 false,
                 "Bluetooth operation failed.",
                 $"{exception.GetType().Name} (0x{exception.HResult:X8}): {exception.Message}",
-                searching: DeviceAvailability.IsUnavailable(exception));
+                Searching: DeviceAvailability.IsUnavailable(exception));
         }
         finally
         {
@@ -374,7 +374,7 @@ public sealed class BluetoothTechnique : IKeepAwakeTechnique, IAsyncDisposable
     private ProbeResult FailAndReset(string summary, string details = "", bool searching = false)
     {
         ResetConnection();
-        return new ProbeResult(false, summary, details, searching: searching);
+        return new ProbeResult(false, summary, details, Searching: searching);
     }
 
     private void ReleaseConnectionHold()

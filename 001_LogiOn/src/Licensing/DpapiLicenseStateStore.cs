@@ -49,7 +49,7 @@ public sealed class DpapiLicenseStateStore : ILicenseStateStore
         byte[] protectedBytes;
         try
         {
-            await using FileStream file = new(_path, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, useAsync: true);
+            using FileStream file = new(_path, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, useAsync: true);
             // Files over 1 MiB are refused before allocating a buffer for them.
             if (file.Length > 1024 * 1024) throw new InvalidDataException("Licensing state is too large.");
             protectedBytes = new byte[checked((int)file.Length)];

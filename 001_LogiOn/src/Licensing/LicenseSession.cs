@@ -49,7 +49,7 @@ public sealed class LicenseSession : IDisposable
             Message: "Checking the license saved on this PC…",
             OfflineUntilUtc: null,
             LicenseExpiresUtc: null,
-            ShowLicenseKeyEditor: false,
+            Available: false,
             LicensingRequired: true);
     }
 
@@ -65,7 +65,7 @@ public sealed class LicenseSession : IDisposable
             Message: unavailable,
             OfflineUntilUtc: null,
             LicenseExpiresUtc: null,
-            ShowLicenseKeyEditor: false,
+            Available: false,
             LicensingRequired: true);
     }
 
@@ -258,10 +258,10 @@ public sealed class LicenseSession : IDisposable
             Message: message,
             OfflineUntilUtc: snapshot.OfflineUntilUtc,
             LicenseExpiresUtc: snapshot.LicenseExpiresUtc,
-            ShowLicenseKeyEditor: snapshot.Status is not ("loading" or "configuration_required" or "storage_error"),
+            Available: snapshot.Status is not ("loading" or "configuration_required" or "storage_error"),
             LicensingRequired: true,
-            InternetRequired: !_internetAvailable(),
-            TrialActive: trial,
+            IsOffline: !_internetAvailable(),
+            IsTrial: trial,
             TrialExpired: snapshot.Status == "trial_expired",
             ActiveLicenseKey: snapshot.IsEntitled && snapshot.HasLicenseKey && !trial ? _savedLicenseKey?.Invoke() : null);
 

@@ -20,7 +20,7 @@ internal static class LocalizationSmokeTest
         // each other.
         var now = DateTimeOffset.UtcNow;
         var log = new AppLog(Path.Combine(target, "sample-logs"));
-        var state = new KeeperSnapshot(TechniqueKind.Unifying, false, false, "Sample", null, now, 12, 12, 0,
+        var state = new KeeperSnapshot(TechniqueKind.HidPing, false, false, "Sample", null, now, 12, 12, 0,
             new ProbeResult(true, "Sample", ""), true);
         var license = new LicenseView(true, false, false, false, "7 days left for trial", null, now.AddDays(7), true,
             true, false, true, false);

@@ -54,7 +54,7 @@ internal sealed class LogiOnLink : Button
 
     protected override void OnPaint(PaintEventArgs e)
     {
-        var scale = DeviceDpi / 96f;
+        var scale = this.DeviceDpi / 96f;
         e.Graphics.Clear(BackColor);
         // Corner radius scales with DPI: 5 px at 96 DPI becomes 7.5 px at 144 DPI.
         if (_hover) Design.FillRound(e.Graphics, _palette.Hover, ClientRectangle, 5f * scale);

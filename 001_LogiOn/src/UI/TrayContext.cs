@@ -157,7 +157,7 @@ internal sealed class TrayContext : ApplicationContext
 
     private async Task RefreshLicenseAsync()
     {
-        await _licensing.InitializeAsync(migrateLegacy: true);
+        await _licensing.InitializeAsync(startTrialIfFirstLaunch: true);
         // Checked between the two awaits because shutdown may have disposed the license session
         // meanwhile.
         if (_exiting) return;

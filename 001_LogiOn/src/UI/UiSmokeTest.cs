@@ -36,17 +36,17 @@ internal static class UiSmokeTest
 		form.Show();
 		form.UpdateStatus(snapshot, battery);
 		form.UpdateLicense(new LicenseView(
-			IsTrialing: true,
-			IsTrialExpired: false,
+			IsTrial: true,
+			TrialExpired: false,
 			IsEntitled: true,
+			Busy: false,
 			IsOffline: false,
 			Message: "Sample: this PC is licensed.",
-			AccessUntil: now.AddDays(30),
-			TrialEndsAtUtc: null,
+			OfflineUntilUtc: now.AddDays(30),
+			LicenseExpiresUtc: null,
 			CanStartTrial: true,
-			CanActivate: true,
-			CanDeactivate: false,
-			CanBuyLicense: false,
+			Available: true,
+			HasLicenseKey: false,
 			LicensingRequired: false));
 		// The short delays let queued layout and paint messages run before bounds are read or a
 		// screenshot is taken. With shorter waits, captures may show stale layout.
@@ -174,17 +174,17 @@ internal static class UiSmokeTest
 		Capture(form, prefix + "-settings-bluetooth.png");
 
 		form.UpdateLicense(new LicenseView(
-			IsTrialing: false,
-			IsTrialExpired: false,
+			IsTrial: false,
+			TrialExpired: false,
 			IsEntitled: false,
+			Busy: false,
 			IsOffline: false,
 			Message: "Sample: your 14-day trial has ended. Activate a license to continue.",
-			AccessUntil: null,
-			TrialEndsAtUtc: now,
+			OfflineUntilUtc: null,
+			LicenseExpiresUtc: now,
 			CanStartTrial: true,
-			CanActivate: true,
-			CanDeactivate: false,
-			CanBuyLicense: true,
+			Available: true,
+			HasLicenseKey: false,
 			LicensingRequired: true));
 		form.UpdateStatus(snapshot with
 		{
@@ -318,19 +318,19 @@ internal static class UiSmokeTest
 		LinkLabel[] footer = footerLabels.Select(FooterLink).ToArray();
 		Size initialSize = form.Size;
 		LicenseView licensed = new(
-			IsTrialing: true,
-			IsTrialExpired: false,
+			IsTrial: true,
+			TrialExpired: false,
 			IsEntitled: true,
+			Busy: false,
 			IsOffline: false,
 			Message: "License active on this installation.",
-			AccessUntil: now.AddDays(30),
-			TrialEndsAtUtc: null,
+			OfflineUntilUtc: now.AddDays(30),
+			LicenseExpiresUtc: null,
 			CanStartTrial: true,
-			CanActivate: true,
-			CanDeactivate: false,
-			CanBuyLicense: false,
+			Available: true,
+			HasLicenseKey: false,
 			LicensingRequired: false,
-			ActivationKeyText: "TEST-LOGION-AAAA-BBBB-CCCC-DDDD");
+			ActiveLicenseKey: "TEST-LOGION-AAAA-BBBB-CCCC-DDDD");
 		int trialStarts = 0;
 		void CountTrial() => trialStarts++;
 		form.TrialRequested += CountTrial;
@@ -450,17 +450,17 @@ internal static class UiSmokeTest
 			}
 			Capture(form, prefix + "-settings-deactivation-failed.png");
 			form.UpdateLicense(new LicenseView(
-				IsTrialing: false,
-				IsTrialExpired: false,
+				IsTrial: false,
+				TrialExpired: false,
 				IsEntitled: false,
+				Busy: false,
 				IsOffline: false,
 				Message: "Sample: deactivation confirmed.",
-				AccessUntil: null,
-				TrialEndsAtUtc: null,
+				OfflineUntilUtc: null,
+				LicenseExpiresUtc: null,
 				CanStartTrial: true,
-				CanActivate: true,
-				CanDeactivate: false,
-				CanBuyLicense: false,
+				Available: true,
+				HasLicenseKey: false,
 				LicensingRequired: false));
 			if (!keyField.Visible || !keyLabel.Visible || !activate.Visible || !activate.Enabled)
 			{
@@ -488,17 +488,17 @@ internal static class UiSmokeTest
 			}
 			ActivateLink(footer[2]);
 			form.UpdateLicense(new LicenseView(
-				IsTrialing: false,
-				IsTrialExpired: true,
+				IsTrial: false,
+				TrialExpired: true,
 				IsEntitled: false,
+				Busy: false,
 				IsOffline: false,
 				Message: "Sample: connect to the internet to start your trial.",
-				AccessUntil: null,
-				TrialEndsAtUtc: null,
+				OfflineUntilUtc: null,
+				LicenseExpiresUtc: null,
 				CanStartTrial: true,
-				CanActivate: true,
-				CanDeactivate: true,
-				CanBuyLicense: false,
+				Available: true,
+				HasLicenseKey: true,
 				LicensingRequired: false));
 			// A new licence view must not expand troubleshooting by itself, even when a trial is
 			// available.
@@ -520,17 +520,17 @@ internal static class UiSmokeTest
 			}
 			Capture(form, prefix + "-settings-troubleshooting.png");
 			form.UpdateLicense(new LicenseView(
-				IsTrialing: true,
-				IsTrialExpired: false,
+				IsTrial: true,
+				TrialExpired: false,
 				IsEntitled: false,
+				Busy: false,
 				IsOffline: false,
 				Message: "8 days left for trial",
-				AccessUntil: now.AddDays(8),
-				TrialEndsAtUtc: now.AddDays(8),
+				OfflineUntilUtc: now.AddDays(8),
+				LicenseExpiresUtc: now.AddDays(8),
 				CanStartTrial: true,
-				CanActivate: true,
-				CanDeactivate: false,
-				CanBuyLicense: true,
+				Available: true,
+				HasLicenseKey: false,
 				LicensingRequired: false));
 			if (status.Text != "8 days left for trial" || trial.Visible ||
 				!keyField.Visible || !activate.Visible)
@@ -819,7 +819,7 @@ internal static class UiSmokeTest
 		wordmark.PerformClick();
 		// The first check expects one opened site and the form still visible. The wordmark must
 		// not close the settings window.
-		if (openedWebsites.Count != 1 || openedWebsites[0] != "https://publisher.example/" ||
+		if (openedWebsites.Count != 1 || openedWebsites[0] != "https://ralravel.example/" ||
 			!form.Visible)
 		{
 			throw new InvalidOperationException(
@@ -893,7 +893,7 @@ internal static class UiSmokeTest
 		// Every activation after the first, from mouse, Enter or Space, must open the same store
 		// page and close the menu.
 		if (openedWebsites.Count != 4 ||
-			openedWebsites.Skip(1).Any(url => url != "https://publisher.example/store/logion") ||
+			openedWebsites.Skip(1).Any(url => url != LogiOnLink.WebsiteUrl) ||
 			menu.Visible)
 		{
 			throw new InvalidOperationException(

@@ -1,0 +1,50 @@
+// Stand-in: the two .NET 8 members that net48 lacks and no package supplies
+// (HttpRequestException.HttpRequestError, DSASignatureFormat with its ECDsa.VerifyData overload,
+// HttpStatusCode.TooManyRequests).
+// Compiled into the licensing library's net48 build only.
+using System.Net.Http;
+
+namespace System.Net.Http
+{
+    public enum HttpRequestError
+    {
+        Unknown = 0,
+    }
+}
+
+namespace System.Security.Cryptography
+{
+    public enum DSASignatureFormat
+    {
+        IeeeP1363FixedFieldConcatenation,
+        Rfc3279DerSequence,
+    }
+}
+
+namespace RalraVel.Licensing
+{
+    using System.Security.Cryptography;
+
+    internal static class Net8Shims
+    {
+        extension(System.Net.HttpStatusCode)
+        {
+            public static System.Net.HttpStatusCode TooManyRequests => (System.Net.HttpStatusCode)429;
+        }
+
+        extension(HttpRequestException exception)
+        {
+            // net48 does not classify request failures.
+            public HttpRequestError HttpRequestError => HttpRequestError.Unknown;
+        }
+
+        extension(ECDsa ecdsa)
+        {
+            // On .NET Framework, VerifyData already takes the IEEE P1363 r||s form.
+            public bool VerifyData(byte[] data, byte[] signature, HashAlgorithmName hash, DSASignatureFormat format)
+                => format == DSASignatureFormat.IeeeP1363FixedFieldConcatenation
+                    ? ecdsa.VerifyData(data, signature, hash)
+                    : throw new NotSupportedException("Only the IEEE P1363 signature format is supported.");
+        }
+    }
+}

@@ -1,0 +1,130 @@
+using System.Reflection;
+using LogiOn.Core;
+using LogiOn.Licensing;
+using LogiOn.Localization;
+using LogiOn.UI;
+
+namespace LogiOn.Tests;
+
+/// <summary>The program's jobs, reached as the program reaches them. Run under Xvfb: they create controls.</summary>
+public sealed class JobTests : TempFolderTest
+{
+    [Fact]
+    public void Tray_start_writes_settings_and_log_reports_licensing_not_configured_and_turn_off_on_saves()
+    {
+        using var tray = new TrayContext(Folder, show: false);
+        var menu = (TrayMenu)typeof(TrayContext).GetField("_menu", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tray)!;
+        var header = ((ToolStripControlHost)menu.Items[0]).Control;
+
+        Assert.True(File.Exists(Path.Combine(Folder, "settings.json")));
+        Assert.Contains("Run access blocked by licensing.", File.ReadAllText(Path.Combine(Folder, "logion.log")));
+        Assert.Contains("Licensing is not configured in this build.", header.AccessibleName);
+
+        menu.PowerItem.PerformClick();
+        Assert.Equal(TechniqueKind.Off, new SettingsStore(Folder).Load(out _).Technique);
+        Assert.Equal("Turn On", menu.PowerItem.Text);
+
+        menu.PowerItem.PerformClick();
+        Assert.Equal(TechniqueKind.HidPing, new SettingsStore(Folder).Load(out _).Technique);
+        menu.QuitItem.PerformClick();
+    }
+
+    [Theory]
+    [InlineData("Technique", 1, "BluetoothBattery 5 System system")]
+    [InlineData("Interval", 3, "HidPing 20 System system")]
+    [InlineData("Appearance", 2, "HidPing 5 Dark system")]
+    [InlineData("Language", 2, "HidPing 5 System de")]
+    public void Advanced_settings_reports_each_choice(string choice, int index, string expected)
+    {
+        L10n.Configure("en");
+        using var form = new AdvancedSettingsForm(new AppSettings(), new AppLog(Folder), _ => { });
+        var selected = new List<AppSettings>();
+        form.SettingsSelected += selected.Add;
+
+        Find<ComboBox>(form, box => box.AccessibleName == choice).SelectedIndex = index;
+        form.ApplySettings(new AppSettings { IntervalSeconds = 30 });
+
+        var settings = Assert.Single(selected);
+        Assert.Equal(expected, $"{settings.Technique} {settings.IntervalSeconds} {settings.Theme} {settings.Language}");
+    }
+
+    [Theory]
+    [InlineData("unconfigured", "Licensing is not configured in this build.", true, false, false)]
+    [InlineData("busy", "Checking the license saved on this PC…", true, false, false)]
+    [InlineData("licensed", "License (KEY-0001) active on this installation.", false, true, true)]
+    public void Advanced_settings_shows_the_licence_state(string state, string message, bool keyEntry, bool usable, bool deactivate)
+    {
+        L10n.Configure("en");
+        using var form = new AdvancedSettingsForm(new AppSettings(), new AppLog(Folder), _ => { });
+        form.Show();
+
+        form.UpdateLicense(state switch
+        {
+            "unconfigured" => new LicenseView(false, false, false, false, message, Available: false),
+            "busy" => new LicenseView(false, true, false, true, message),
+            _ => new LicenseView(true, false, true, false, "License active on this installation.", ActiveLicenseKey: "KEY-0001"),
+        });
+
+        Assert.Contains(message, Find<Label>(form, label => label.Text.StartsWith(message)).Text);
+        var activate = Find<Button>(form, button => button.Text == "Activate");
+        Assert.Equal((keyEntry, usable), (activate.Visible, activate.Enabled));
+        Assert.Equal(deactivate, Find<Button>(form, button => button.Text == "Deactivate this PC").Visible);
+    }
+
+    [Theory]
+    [InlineData("--help", 0, "--probe battery|connection|both|hid")]
+    [InlineData("--diagnose", 0, "eligible vendor HID interface")]
+    [InlineData("--battery-cache", 0, "Windows battery cache: 80%")]
+    [InlineData("--probe hid --count 1", 0, "OK: Dialpad replied: HID++ 4.5")]
+    [InlineData("--probe sideways", 1, "--probe must be battery, connection, both, or hid")]
+    [InlineData("--probe hid --count 0", 1, "--count must be between 1 and 120.")]
+    public void Command_line_modes(string arguments, int exitCode, string printed)
+    {
+        UseDialpad();
+
+        Assert.Equal(exitCode, Main(out var output, arguments.Split(' ')));
+        Assert.Contains(printed, output);
+    }
+
+    [Fact]
+    public void Export_assets_writes_the_drawn_art()
+    {
+        Assert.Equal(0, Main(out _, "--export-assets", Folder));
+
+        var files = Directory.GetFiles(Folder, "*.png").Select(Path.GetFileName).OrderBy(name => name);
+        Assert.Equal(["logion-wordmark.png", "ralravel-emblem.png", "ralravel-wordmark.png", "tray-active.png", "tray-error.png",
+            "tray-off.png", "tray-paused.png", "tray-searching.png", "tray-trial-expired.png"], files);
+        foreach (var file in Directory.GetFiles(Folder, "*.png"))
+        {
+            using var image = new Bitmap(file);
+            var alphas = from x in Enumerable.Range(0, image.Width / 4) from y in Enumerable.Range(0, image.Height / 4) select image.GetPixel(x * 4, y * 4).A;
+            Assert.Contains(alphas, alpha => alpha > 0);
+        }
+    }
+
+    /// <summary>
+    /// Program.Main on a thread of its own, as a process's main thread: the single-instance mutex
+    /// it takes is let go when that thread ends. The console is captured meanwhile.
+    /// </summary>
+    private static int Main(out string output, params string[] arguments)
+    {
+        var main = typeof(ApplicationConfiguration).Assembly.GetType("LogiOn.Program")!.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var (standard, error) = (Console.Out, Console.Error);
+        using var captured = new StringWriter();
+        Console.SetOut(captured);
+        Console.SetError(captured);
+        var exitCode = -1;
+        var thread = new Thread(() => exitCode = (int)main.Invoke(null, [arguments])!);
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+        Console.SetOut(standard);
+        Console.SetError(error);
+        output = captured.ToString();
+        return exitCode;
+    }
+
+    private static T Find<T>(Control parent, Func<T, bool> match) where T : Control => All(parent).OfType<T>().First(match);
+
+    private static IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
+}
