@@ -208,7 +208,7 @@ internal sealed class AdvancedSettingsForm : Form
             _applying = false;
         }
         ApplyTheme(Palette.For(settings.Theme));
-        _logs?.ApplyTheme(settings.Theme);
+        if (_logs is { IsDisposed: false } logs) logs.ApplyTheme(settings.Theme);
         ArrangeContent();
     }
 
