@@ -5,7 +5,7 @@ namespace LogiOn.Tests;
 
 public sealed class HardwareRulesTests
 {
-    private static readonly Guid First = Guid.NewGuid(), Second = Guid.NewGuid();
+    private static readonly Guid First = new("11111111-1111-1111-1111-111111111111"), Second = new("22222222-2222-2222-2222-222222222222");
 
     [Theory]
     [InlineData("Logi  MX   Dialpad", true)]

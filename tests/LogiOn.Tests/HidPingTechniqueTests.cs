@@ -13,7 +13,10 @@ public sealed class HidPingTechniqueTests : TempFolderTest
         UseDialpad(protocol, asleep);
         var technique = new HidPingTechnique();
 
-        var result = await technique.TickAsync(CancellationToken.None);
+        // A read under Mono cannot be cancelled, so a ping left unanswered would wait for ever.
+        var tick = technique.TickAsync(CancellationToken.None);
+        Assert.Same(tick, await Task.WhenAny(tick, Task.Delay(TimeSpan.FromSeconds(10))));
+        var result = await tick;
         await technique.DisposeAsync();
 
         Assert.Equal((success, summary), (result.Success, result.Summary));

@@ -10,15 +10,17 @@ namespace LogiOn.Tests;
 public sealed class JobTests : TempFolderTest
 {
     [Fact]
-    public void Tray_start_writes_settings_and_log_reports_licensing_not_configured_and_turn_off_on_saves()
+    public void Tray_start_validates_and_saves_settings_logs_reports_licensing_not_configured_and_turns_off_and_on()
     {
+        var settings = Path.Combine(Folder, "settings.json");
+        File.WriteAllText(settings, """{"Language": "en", "IntervalSeconds": 7}""");
+
         using var tray = new TrayContext(Folder, show: false);
         var menu = (TrayMenu)typeof(TrayContext).GetField("_menu", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tray)!;
-        var header = ((ToolStripControlHost)menu.Items[0]).Control;
 
-        Assert.True(File.Exists(Path.Combine(Folder, "settings.json")));
+        Assert.Contains("\"IntervalSeconds\": 5", File.ReadAllText(settings));
         Assert.Contains("Run access blocked by licensing.", File.ReadAllText(Path.Combine(Folder, "logion.log")));
-        Assert.Contains("Licensing is not configured in this build.", header.AccessibleName);
+        Assert.Contains("Licensing is not configured in this build.", ((ToolStripControlHost)menu.Items[0]).Control.AccessibleName);
 
         menu.PowerItem.PerformClick();
         Assert.Equal(TechniqueKind.Off, new SettingsStore(Folder).Load(out _).Technique);
@@ -65,7 +67,7 @@ public sealed class JobTests : TempFolderTest
             _ => new LicenseView(true, false, true, false, "License active on this installation.", ActiveLicenseKey: "KEY-0001"),
         });
 
-        Assert.Contains(message, Find<Label>(form, label => label.Text.StartsWith(message)).Text);
+        Assert.Contains(All(form), control => control is Label && control.Text == message);
         var activate = Find<Button>(form, button => button.Text == "Activate");
         Assert.Equal((keyEntry, usable), (activate.Visible, activate.Enabled));
         Assert.Equal(deactivate, Find<Button>(form, button => button.Text == "Deactivate this PC").Visible);
@@ -103,8 +105,8 @@ public sealed class JobTests : TempFolderTest
     }
 
     /// <summary>
-    /// Program.Main on a thread of its own, as a process's main thread: the single-instance mutex
-    /// it takes is let go when that thread ends. The console is captured meanwhile.
+    /// Program.Main with the console captured. A process ends after Main and lets go of the
+    /// single-instance mutexes Main took; here the test lets go of them instead.
     /// </summary>
     private static int Main(out string output, params string[] arguments)
     {
@@ -113,15 +115,19 @@ public sealed class JobTests : TempFolderTest
         using var captured = new StringWriter();
         Console.SetOut(captured);
         Console.SetError(captured);
-        var exitCode = -1;
-        var thread = new Thread(() => exitCode = (int)main.Invoke(null, [arguments])!);
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        Console.SetOut(standard);
-        Console.SetError(error);
-        output = captured.ToString();
-        return exitCode;
+        try { return (int)main.Invoke(null, [arguments])!; }
+        finally
+        {
+            Console.SetOut(standard);
+            Console.SetError(error);
+            output = captured.ToString();
+            foreach (var name in new[] { @"Local\LogiOn", @"Local\LogiWakeup" })
+            {
+                if (!Mutex.TryOpenExisting(name, out var left)) continue;
+                left.ReleaseMutex();
+                left.Dispose();
+            }
+        }
     }
 
     private static T Find<T>(Control parent, Func<T, bool> match) where T : Control => All(parent).OfType<T>().First(match);
