@@ -11,7 +11,6 @@ internal static class HidNative
 {
     private const ushort LogitechVendorId = 0x046d;
     private const ushort DialpadProductId = 0xbc00;
-    private const byte LongReportId = 0x11;
     private const uint GenericRead = 0x80000000;
     private const uint GenericWrite = 0x40000000;
     private const uint FileShareRead = 0x1;
@@ -38,8 +37,8 @@ internal static class HidNative
                 caps.Usage,
                 caps.InputReportByteLength,
                 caps.OutputReportByteLength,
-                caps.InputReportIds.Contains(LongReportId),
-                caps.OutputReportIds.Contains(LongReportId),
+                caps.InputReportIds.Contains(HidPingProtocol.LongReportId),
+                caps.OutputReportIds.Contains(HidPingProtocol.LongReportId),
                 HidWin32.GetContainerId(path)));
         }
         return found;

@@ -10,7 +10,7 @@ internal static class HidPingProtocol
 {
     public const int LongReportLength = 20;
     private const byte ShortReportId = 0x10;
-    private const byte LongReportId = 0x11;
+    internal const byte LongReportId = 0x11;
     private const byte DeviceIndex = 0xff;
     private const byte RootFeatureIndex = 0x00;
     /// <summary>ROOT function 1 (GetProtocolVersion) in the high nibble, this app's software ID in the low one.</summary>
