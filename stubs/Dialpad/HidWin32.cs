@@ -31,9 +31,9 @@ internal static class HidWin32
     /// <summary>HidD_GetAttributes on a query-only handle (CreateFile with no access rights).</summary>
     public static bool GetAttributes(string path, out ushort vendorId, out ushort productId)
     {
-        var found = SimulatedDialpads.FindByHidPath(path) is not null;
-        (vendorId, productId) = found ? ((ushort)0x046d, (ushort)0xbc00) : ((ushort)0, (ushort)0);
-        return found;
+        var hid = SimulatedDialpads.FindByHidPath(path)?.Interface;
+        (vendorId, productId) = hid is null ? ((ushort)0, (ushort)0) : (hid.VendorId, hid.ProductId);
+        return hid is not null;
     }
 
     /// <summary>HidD_GetPreparsedData, HidP_GetCaps, HidP_GetValueCaps for input and output, HidD_FreePreparsedData.</summary>

@@ -32,7 +32,9 @@ internal sealed record SimulatedHidInterface(
     ushort InputLength = 20,
     ushort OutputLength = 20,
     bool LongInput = true,
-    bool LongOutput = true);
+    bool LongOutput = true,
+    ushort VendorId = 0x046d,
+    ushort ProductId = 0xbc00);
 
 internal static class SimulatedDialpads
 {

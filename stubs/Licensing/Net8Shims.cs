@@ -1,4 +1,4 @@
-// Stand-in: the two .NET 8 members that net48 lacks and no package supplies
+// Stand-in: the three .NET 8 members that net48 lacks and no package supplies
 // (HttpRequestException.HttpRequestError, DSASignatureFormat with its ECDsa.VerifyData overload,
 // HttpStatusCode.TooManyRequests).
 // Compiled into the licensing library's net48 build only.
@@ -17,7 +17,6 @@ namespace System.Security.Cryptography
     public enum DSASignatureFormat
     {
         IeeeP1363FixedFieldConcatenation,
-        Rfc3279DerSequence,
     }
 }
 
@@ -40,11 +39,9 @@ namespace RalraVel.Licensing
 
         extension(ECDsa ecdsa)
         {
-            // On .NET Framework, VerifyData already takes the IEEE P1363 r||s form.
+            // On .NET Framework, VerifyData already takes the IEEE P1363 r||s form, the only one passed.
             public bool VerifyData(byte[] data, byte[] signature, HashAlgorithmName hash, DSASignatureFormat format)
-                => format == DSASignatureFormat.IeeeP1363FixedFieldConcatenation
-                    ? ecdsa.VerifyData(data, signature, hash)
-                    : throw new NotSupportedException("Only the IEEE P1363 signature format is supported.");
+                => ecdsa.VerifyData(data, signature, hash);
         }
     }
 }

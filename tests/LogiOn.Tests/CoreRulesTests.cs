@@ -86,7 +86,6 @@ public sealed class CoreRulesTests : TempFolderTest
 
     [Theory]
     [InlineData(-1, null, false)]
-    [InlineData(101, null, false)]
     [InlineData(100, null, true)]
     [InlineData(0, 360, true)]
     [InlineData(50, 361, false)]

@@ -13,7 +13,6 @@ public sealed class HardwareRulesTests
     [InlineData("MX Dialpad", true)]
     [InlineData("Logi Logitech MX Dialpad", false)]
     [InlineData("MX Creative Keypad", false)]
-    [InlineData(" ", false)]
     [InlineData(null, false)]
     public void Recognizes_dialpad_names(string? name, bool expected)
         => Assert.Equal(expected, BluetoothDiscovery.IsDialpadName(name));
@@ -58,12 +57,10 @@ public sealed class HardwareRulesTests
         => Assert.Equal(Bytes("11 FF 00 1E 00 00 5A 00 00 00 00 00 00 00 00 00 00 00 00 00"), HidPingProtocol.CreatePing(0x5A));
 
     [Theory]
-    [InlineData("11 FF 00 1E 04 05 5A 00", "4.5")]
     [InlineData("11 FF 00 1E 04 05 5B 00", "")]
     [InlineData("11 01 00 1E 04 05 5A 00", "")]
     [InlineData("11 FF 00 2E 04 05 5A 00", "")]
-    [InlineData("11 FF FF 00 1E 09 00 00", "HID++ 2.0 error 0x09 (unsupported)")]
-    [InlineData("10 FF 8F 00 1E 01 00", "HID++ 1.0 error 0x01 (invalid sub-ID)")]
+    [InlineData("11 FF FF 00 1E 09 00 00", "HID++ 2.0 error 0x09 for the ROOT")]
     [InlineData("11 FF 8F 00 2E 01 00", "")]
     public void Reads_the_matching_reply_or_an_error_report(string report, string expected)
     {

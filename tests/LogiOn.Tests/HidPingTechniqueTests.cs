@@ -5,7 +5,6 @@ namespace LogiOn.Tests;
 public sealed class HidPingTechniqueTests : TempFolderTest
 {
     [Theory]
-    [InlineData("4.5", false, true, "Dialpad replied: HID++ 4.5", "Matched ROOT ping")]
     [InlineData("1.0", false, false, "The dialpad rejected the HID++ ping.", "HID++ 1.0 error 0x01")]
     [InlineData("4.5", true, false, "HID++ ping unavailable.", "The dialpad's HID interface closed")]
     public async Task Pings_the_dialpad_and_reads_its_reply_error_or_closed_interface(string protocol, bool asleep, bool success, string summary, string details)

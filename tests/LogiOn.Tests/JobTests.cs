@@ -2,6 +2,7 @@ using System.Reflection;
 using LogiOn.Core;
 using LogiOn.Licensing;
 using LogiOn.Localization;
+using LogiOn.Stubs;
 using LogiOn.UI;
 
 namespace LogiOn.Tests;
@@ -80,11 +81,16 @@ public sealed class JobTests : TempFolderTest
     [InlineData("--probe hid --count 1", 0, "OK: Dialpad replied: HID++ 4.5")]
     [InlineData("--probe sideways", 1, "--probe must be battery, connection, both, or hid")]
     [InlineData("--probe hid --count 0", 1, "--count must be between 1 and 120.")]
+    [InlineData("--probe both --count 1", 0, "OK: Battery response received: 82%")]
+    [InlineData("--ui-smoke-test --output {0}/ui.png", 0, "UI verified at")]
+    [InlineData("--localization-smoke-test --output {0}", 0, "PASS zh-Hans:")]
     public void Command_line_modes(string arguments, int exitCode, string printed)
     {
-        UseDialpad();
+        // Against the simulated dialpad shipped beside LogiOn.exe.
+        var shipped = Path.Combine(Path.GetDirectoryName(typeof(ApplicationConfiguration).Assembly.Location)!, "dialpads.json");
+        Environment.SetEnvironmentVariable(SimulatedDialpads.EnvironmentVariable, shipped);
 
-        Assert.Equal(exitCode, Main(out var output, arguments.Split(' ')));
+        Assert.Equal(exitCode, Main(out var output, string.Format(arguments, Folder).Split(' ')));
         Assert.Contains(printed, output);
     }
 

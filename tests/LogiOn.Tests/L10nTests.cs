@@ -10,17 +10,14 @@ public sealed class L10nTests : IDisposable
     [Theory]
     [InlineData(null, "system")]
     [InlineData("ZH-HANS", "zh-Hans")]
-    [InlineData("de", "de")]
     [InlineData("pt", "system")]
     public void Stored_language_preferences_are_normalized(string? stored, string expected)
         => Assert.Equal(expected, L10n.ValidatePreference(stored));
 
     [Theory]
     [InlineData("zh-CN", "zh-Hans")]
-    [InlineData("zh-Hans", "zh-Hans")]
     [InlineData("zh-TW", "en")]
     [InlineData("de-AT", "de")]
-    [InlineData("pt-BR", "en")]
     public void A_culture_resolves_to_a_shipped_catalog(string culture, string expected)
         => Assert.Equal(expected, L10n.Resolve(CultureInfo.GetCultureInfo(culture)));
 

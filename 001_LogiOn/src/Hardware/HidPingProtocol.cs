@@ -8,7 +8,7 @@ namespace LogiOn.Hardware;
 /// </summary>
 internal static class HidPingProtocol
 {
-    public const int LongReportLength = 20;
+    private const int LongReportLength = 20;
     private const byte ShortReportId = 0x10;
     internal const byte LongReportId = 0x11;
     private const byte DeviceIndex = 0xff;
@@ -58,43 +58,12 @@ internal static class HidPingProtocol
             return false;
         var code = report[5];
         if (report[2] == Hidpp20ErrorFeatureIndex)
-            error = $"HID++ 2.0 error 0x{code:X2} ({Hidpp20Error(code)}) for the ROOT protocol-version request.";
+            error = $"HID++ 2.0 error 0x{code:X2} for the ROOT protocol-version request.";
         else if (report[2] == Hidpp10ErrorSubId)
-            error = $"HID++ 1.0 error 0x{code:X2} ({Hidpp10Error(code)}): the device did not accept an HID++ 2.0 request.";
+            error = $"HID++ 1.0 error 0x{code:X2}: the device did not accept an HID++ 2.0 request.";
         return error is not null;
     }
 
     private static bool IsAnswerHeader(ReadOnlySpan<byte> report) =>
         report[0] is ShortReportId or LongReportId && report[1] == DeviceIndex;
-
-    private static string Hidpp20Error(byte code) => code switch
-    {
-        0x01 => "unknown",
-        0x02 => "invalid argument",
-        0x03 => "out of range",
-        0x04 => "hardware error",
-        0x05 => "internal error",
-        0x06 => "invalid feature index",
-        0x07 => "invalid function",
-        0x08 => "busy",
-        0x09 => "unsupported",
-        _ => "unrecognized error"
-    };
-
-    private static string Hidpp10Error(byte code) => code switch
-    {
-        0x01 => "invalid sub-ID",
-        0x02 => "invalid address",
-        0x03 => "invalid value",
-        0x04 => "connection failed",
-        0x05 => "too many devices",
-        0x06 => "already exists",
-        0x07 => "busy",
-        0x08 => "unknown device",
-        0x09 => "resource error",
-        0x0a => "request unavailable",
-        0x0b => "invalid parameter value",
-        0x0c => "wrong PIN code",
-        _ => "unrecognized error"
-    };
 }

@@ -330,11 +330,7 @@ internal sealed class AdvancedSettingsForm : Form
     private void Select(ComboBox choice, Func<int, AppSettings> change)
     {
         if (_applying || choice.SelectedIndex < 0) return;
-        var next = change(choice.SelectedIndex);
-        _log.Write($"Preferences chosen: {next.PreferredTechnique.Label()}, interval {next.IntervalSeconds}s, " +
-            $"appearance {next.Theme}, language {next.Language}" +
-            (next.BluetoothDeviceId is { } id ? $", dialpad {id}." : "."));
-        SettingsSelected?.Invoke(next);
+        SettingsSelected?.Invoke(change(choice.SelectedIndex));
     }
 
     /// <summary>

@@ -27,7 +27,7 @@ internal sealed class ModernButton : Button
 
     protected override void OnPaint(PaintEventArgs e)
     {
-        float scale = e.Graphics.DpiX / 96f;
+        float scale = this.DeviceDpi / 96f;
         e.Graphics.Clear(Parent?.BackColor ?? Palette.Background);
         var face = Rectangle.Inflate(ClientRectangle, -1, -1);
         Design.FillRound(e.Graphics, Palette.Muted, face, 6f * scale);

@@ -51,7 +51,7 @@ internal sealed class RalraVelLink : Button
 
     protected override void OnPaint(PaintEventArgs e)
     {
-        float scale = e.Graphics.DpiX / 96f;
+        float scale = this.DeviceDpi / 96f;
         e.Graphics.Clear(BackColor);
         if (_hover) Design.FillRound(e.Graphics, _palette.Hover, ClientRectangle, 5f * scale);
         RalraVelArtwork.Draw(e.Graphics, RalraVelMark.Wordmark,

@@ -331,7 +331,7 @@ internal sealed class TrayContext : ApplicationContext
         _menu.Update(state, _battery, _settings.Technique != TechniqueKind.Off);
         _tray.Text = _trialReminder.Highlighted
             ? L10n.T("LogiOn · Trial expired")
-            : "LogiOn · " + L10n.T(state.Label) + (_battery is null ? "" : " · " + L10n.F("Battery  {0}%", _battery.Percent));
+            : "LogiOn · " + L10n.T(state.Label) + (_battery is null ? "" : " · " + L10n.F("Battery {0}%", _battery.Percent));
         _tray.Icon = _trialReminder.Highlighted
             ? _trialExpiredIcon
             : state.Activity switch

@@ -133,7 +133,7 @@ internal sealed class TrayMenu : ContextMenuStrip
         {
             case Keys.Down:
             case Keys.Up:
-                Move(keyData == Keys.Down);
+                MoveSelection(keyData == Keys.Down);
                 return true;
             case Keys.Enter:
             case Keys.Space:
@@ -153,7 +153,7 @@ internal sealed class TrayMenu : ContextMenuStrip
     private int Current(List<ToolStripItem> stops) =>
         _header.BrandLink.Focused ? 0 : stops.FindIndex(item => item != _headerHost && item.Selected);
 
-    private void Move(bool forward)
+    private void MoveSelection(bool forward)
     {
         var stops = Stops();
         int current = Current(stops);
