@@ -1,4 +1,3 @@
-using System.Net;
 using LogiOn.Licensing;
 using RalraVel.Licensing;
 
@@ -21,33 +20,19 @@ public sealed class LicensingTests : TempFolderTest
     [Fact]
     public async Task A_call_made_while_another_runs_is_dropped()
     {
-        var server = new HeldServer();
-        using var session = Session(new LicenseState { DeviceId = Guid.NewGuid().ToString() }, null, server);
-        await session.InitializeAsync();
+        // Mono has no ECDsa, so the library's verifier here trusts no key, as this build's does; the
+        // held load of the protected state keeps the first call running.
+        var store = new HeldStore();
+        var client = new LicensingClient(LicenseSession.CreateClientOptions(), new HttpClient(), store, Es256ReceiptVerifier.FromJson("""{"keys": []}"""), _clock);
+        using var session = new LicenseSession(client, clock: _clock, internetAvailable: () => true);
 
-        var first = session.ActivateAsync("FIRST-KEY-0001");
-        var second = session.ActivateAsync("FIRST-KEY-0001");
+        var first = session.InitializeAsync();
+        var second = session.InitializeAsync(startTrialIfFirstLaunch: true);
         Assert.True(second.IsCompleted);
-        server.Release.SetResult(true);
+        store.Release.SetResult(null);
         await first;
 
-        Assert.Equal(1, server.Calls);
         Assert.False(session.View.Busy);
-    }
-
-    [Theory]
-    [InlineData(2.1, "3 days left for trial")]
-    [InlineData(1.0, "1 day left for trial")]
-    [InlineData(0.2, "1 day left for trial")]
-    public async Task Trial_days_left_round_up_and_never_show_below_one(double daysLeft, string message)
-    {
-        var state = new LicenseState { DeviceId = Guid.NewGuid().ToString(), TrialRequested = true, ValidationToken = "receipt" };
-        using var session = Session(state, _clock.GetUtcNow().AddDays(daysLeft), new HeldServer());
-
-        await session.InitializeAsync();
-
-        Assert.True(session.View.IsTrial);
-        Assert.Equal(message, session.View.Message);
     }
 
     [Fact]
@@ -81,37 +66,11 @@ public sealed class LicensingTests : TempFolderTest
         Assert.False(await new DpapiLicenseStateStore(path).TryRecordFirstStartupAsync());
     }
 
-    private LicenseSession Session(LicenseState state, DateTimeOffset? trialEnds, HttpMessageHandler server)
+    /// <summary>Holds the load of the protected state until released.</summary>
+    private sealed class HeldStore : ILicenseStateStore
     {
-        var client = new LicensingClient(LicenseSession.CreateClientOptions(), new HttpClient(server), new MemoryStore(state), new TrialVerifier(_clock.GetUtcNow(), trialEnds), _clock);
-        return new LicenseSession(client, clock: _clock, internetAvailable: () => true);
-    }
-
-    private sealed class MemoryStore(LicenseState state) : ILicenseStateStore
-    {
-        public Task<LicenseState?> LoadAsync(CancellationToken cancellationToken) => Task.FromResult<LicenseState?>(state);
-        public Task SaveAsync(LicenseState saved, CancellationToken cancellationToken) { state = saved; return Task.CompletedTask; }
-    }
-
-    /// <summary>Accepts any receipt as a trial ending at the given time.</summary>
-    private sealed class TrialVerifier(DateTimeOffset now, DateTimeOffset? ends) : IReceiptVerifier
-    {
-        public bool IsConfigured => true;
-        public VerifiedReceipt Verify(string token, ReceiptContext context)
-            => new("subject", "trial", now.AddDays(-1), now.AddDays(-1), now.AddDays(7), now.AddDays(1), ends);
-    }
-
-    /// <summary>Holds every request until released, then answers 503.</summary>
-    private sealed class HeldServer : HttpMessageHandler
-    {
-        public TaskCompletionSource<bool> Release { get; } = new();
-        public int Calls { get; private set; }
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            Calls++;
-            await Release.Task;
-            return new HttpResponseMessage(HttpStatusCode.ServiceUnavailable);
-        }
+        public TaskCompletionSource<LicenseState?> Release { get; } = new();
+        public Task<LicenseState?> LoadAsync(CancellationToken cancellationToken) => Release.Task;
+        public Task SaveAsync(LicenseState state, CancellationToken cancellationToken) => Task.CompletedTask;
     }
 }

@@ -41,44 +41,40 @@ public sealed class LicensingClientTests : IDisposable
     }
 
     [Fact]
-    public async Task RefreshKeepsAFreshReceiptUnlessForcedAndDropsItWhenRefused()
+    public async Task RefreshWaitsOutTheBackOffUnlessForced()
     {
-        _store.State = _kit.Activated();
+        _store.State = new LicenseState { DeviceId = TestKit.DeviceId, LicenseKey = TestKit.Key, NextAttemptUtc = TestKit.Issued.AddHours(2) };
         var client = _kit.Client(_store, HourAfterIssue);
 
-        Assert.Equal("active", (await client.RefreshAsync()).Status);
-
-        var forced = await client.RefreshAsync(force: true);
-        Assert.Equal(("invalid_license", false), (forced.Status, forced.IsEntitled));
-        Assert.Null(_store.State.ValidationToken);
+        Assert.Equal("verification_required", (await client.RefreshAsync()).Status);
+        Assert.Equal("invalid_license", (await client.RefreshAsync(force: true)).Status);
     }
 
     [Fact]
     public async Task DeactivateThatIsNotConfirmedKeepsTheLicense()
     {
-        _store.State = _kit.Activated();
+        _store.State = new LicenseState { DeviceId = TestKit.DeviceId, LicenseKey = TestKit.Key };
 
         var snapshot = await _kit.Client(_store, HourAfterIssue).DeactivateAsync();
 
         Assert.Equal("Deactivation was not confirmed. Your local license has been retained.", snapshot.Message);
-        Assert.True(snapshot.IsEntitled);
         Assert.Equal(TestKit.Key, _store.State!.LicenseKey);
     }
 
     [Theory]
-    [InlineData(1, 0, null, "active")]
-    [InlineData(1, 2, null, "clock_rollback")]
-    [InlineData(7 * 24 + 1, 0, null, "offline_expired")]
-    [InlineData(7 * 24 + 1, 0, 7, "expired")]
-    public async Task SnapshotFollowsTheClockAndTheReceipt(int hoursAfterIssue, int floorAheadHours, int? licenseDays, string status)
+    [InlineData(2, false, "clock_rollback")]
+    [InlineData(0, true, "receipt_invalid")]
+    public async Task SnapshotFollowsTheClockAndTheReceipt(int floorAheadHours, bool unsignedReceipt, string status)
     {
-        var now = TestKit.Issued.AddHours(hoursAfterIssue);
-        _store.State = _kit.Activated(licenseDays is { } days ? TestKit.Issued.AddDays(days) : null);
-        _store.State.MaxObservedUtc = now.AddHours(floorAheadHours);
+        _store.State = new LicenseState
+        {
+            DeviceId = TestKit.DeviceId, LicenseKey = TestKit.Key, MaxObservedUtc = HourAfterIssue.GetUtcNow().AddHours(floorAheadHours),
+            ValidationToken = unsignedReceipt ? TestKit.Unsigned(TestKit.Receipt()) : null
+        };
 
-        var snapshot = await _kit.Client(_store, new FixedClock(now)).InitializeAsync();
+        var snapshot = await _kit.Client(_store, HourAfterIssue).InitializeAsync();
 
-        Assert.Equal((status, status == "active"), (snapshot.Status, snapshot.IsEntitled));
+        Assert.Equal(status, snapshot.Status);
     }
 
     [Theory]

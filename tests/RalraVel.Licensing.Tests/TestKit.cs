@@ -1,13 +1,13 @@
 using System.Buffers.Text;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using RalraVel.Licensing.Stubs;
 
 namespace RalraVel.Licensing.Tests;
 
 /// <summary>
-/// A P-256 key made per test: its public half is trusted only by the verifier this test builds.
+/// A P-256 key made per test: its public half is trusted only by the verifier this test builds, and
+/// nothing signs with its private half.
 /// </summary>
 internal sealed class TestKit : IDisposable
 {
@@ -28,21 +28,21 @@ internal sealed class TestKit : IDisposable
     }
 
     /// <summary>A licence receipt for Key, issued at Issued and usable offline for seven days.</summary>
-    public static Dictionary<string, object?> Receipt(DateTimeOffset? licenseExpires = null) => new()
+    public static Dictionary<string, object?> Receipt() => new()
     {
         ["version"] = 1, ["iss"] = Issuer, ["aud"] = AppId, ["sub"] = Guid.NewGuid(), ["deviceId"] = DeviceId,
         ["kind"] = "license", ["licenseKeyHash"] = Es256ReceiptVerifier.HashLicenseKey(Key), ["entitlements"] = new[] { Entitlement },
         ["iat"] = Issued.ToUnixTimeSeconds(), ["nbf"] = Issued.ToUnixTimeSeconds(),
         ["exp"] = Issued.AddDays(7).ToUnixTimeSeconds(), ["refreshAfter"] = Issued.AddDays(1).ToUnixTimeSeconds(),
-        ["licenseExpires"] = licenseExpires?.ToUnixTimeSeconds()
+        ["licenseExpires"] = null
     };
 
-    public string Sign(Dictionary<string, object?> payload)
+    /// <summary>The payload as a token naming the trusted key, with a signature that key never made.</summary>
+    public static string Unsigned(Dictionary<string, object?> payload)
     {
         var header = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(new { alg = "ES256", typ = "JWT", kid = "test" }));
         var body = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(payload));
-        var signature = _key.SignData(Encoding.ASCII.GetBytes(header + "." + body), HashAlgorithmName.SHA256);
-        return $"{header}.{body}.{Base64Url.EncodeToString(signature)}";
+        return $"{header}.{body}.{Base64Url.EncodeToString(Enumerable.Repeat((byte)1, 64).ToArray())}";
     }
 
     /// <summary>A client over the refusing licence-server stand-in.</summary>
@@ -53,12 +53,6 @@ internal sealed class TestKit : IDisposable
             ServerUri = new Uri(Issuer), Issuer = Issuer
         },
         new HttpClient(new RefusingLicenseServer()), store, Verifier(), clock);
-
-    /// <summary>Stored state holding Key and a receipt this kit signed.</summary>
-    public LicenseState Activated(DateTimeOffset? licenseExpires = null) => new()
-    {
-        DeviceId = DeviceId, LicenseKey = Key, ValidationToken = Sign(Receipt(licenseExpires)), MaxObservedUtc = Issued
-    };
 
     public void Dispose() => _key.Dispose();
 }
