@@ -19,8 +19,10 @@ public sealed class SettingsStore
             if (!File.Exists(path)) return new();
             var loaded = (JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(path)) ?? throw new JsonException("Settings must contain an object.")).Validated();
             // A file read from the legacy location is copied to the current one so later loads use
-            // it.
-            if (path != SettingsPath) Save(loaded);
+            // it; when the copy fails the settings read are kept and the next load copies again.
+            if (path != SettingsPath)
+                try { Save(loaded); }
+                catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
             return loaded;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)

@@ -49,6 +49,7 @@ internal sealed class TrayContext : ApplicationContext
     private int _batteryGeneration;
     private string? _settingsError;
     private string? _startupError;
+    private bool _startupChanging;
     private bool? _lastEntitlementAllowed;
     private bool _exiting;
 
@@ -96,8 +97,9 @@ internal sealed class TrayContext : ApplicationContext
         _menu.AdvancedItem.Click += (_, _) => ShowAdvanced();
         _menu.StartupItem.Click += async (_, _) =>
         {
-            // Disabled while the async registration call runs so a second click cannot start an
-            // overlapping change.
+            // Disabled while the async registration call runs, and kept so by menu refreshes, so a
+            // second click cannot start an overlapping change.
+            _startupChanging = true;
             _menu.StartupItem.Enabled = false;
             try
             {
@@ -114,6 +116,7 @@ internal sealed class TrayContext : ApplicationContext
             {
                 // Re-reads the real startup state even after a failure so the check mark reflects
                 // what Windows reports rather than the click.
+                _startupChanging = false;
                 if (!_exiting) await RefreshStartupAsync();
                 UpdateDisplay();
             }
@@ -191,7 +194,7 @@ internal sealed class TrayContext : ApplicationContext
             var status = await StartupRegistration.GetAsync();
             if (_exiting) return;
             _menu.StartupItem.Checked = status.Enabled;
-            _menu.StartupItem.Enabled = status.Available;
+            _menu.StartupItem.Enabled = status.Available && !_startupChanging;
             _menu.StartupItem.ToolTipText = L10n.Message(status.Detail);
             // A read error is cleared once a read succeeds; a write error from the menu click
             // stays until startup shows as enabled.
