@@ -15,12 +15,12 @@ internal static class Program
     private static int Main(string[] args)
     {
         // Configured first so every refusal message below is already translated.
-        LogiOn.Localization.L10n.Configure(GetOption(args, "--language") ?? "system");
+        L10n.Configure(GetOption(args, "--language") ?? "system");
 
         // Set before Initialize and before any control exists, which the smoke tests need.
         if (args.Contains("--ui-smoke-test") || args.Contains("--localization-smoke-test"))
         {
-            System.Windows.Forms.Application.SetUnhandledExceptionMode(System.Windows.Forms.UnhandledExceptionMode.CatchException);
+            Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
         }
 
         ApplicationConfiguration.Initialize();
@@ -71,7 +71,7 @@ internal static class Program
             }
             else
             {
-                System.Windows.Forms.MessageBox.Show(L10n.T("LogiOn is already running. Use its tray icon; exit it before running command-line probes."), "LogiOn");
+                MessageBox.Show(L10n.T("LogiOn is already running. Use its tray icon; exit it before running command-line probes."), "LogiOn");
             }
             return 2;
         }
@@ -80,7 +80,7 @@ internal static class Program
         if (!previousInstance)
         {
             if (args.Contains("--probe") || args.Contains("--diagnose")) Console.Error.WriteLine("Please quit the previous LogiWakeup app from its tray menu, then open LogiOn.");
-            else System.Windows.Forms.MessageBox.Show(L10n.T("Please quit the previous LogiWakeup app from its tray menu, then open LogiOn."), "LogiOn", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+            else MessageBox.Show(L10n.T("Please quit the previous LogiWakeup app from its tray menu, then open LogiOn."), "LogiOn", MessageBoxButtons.OK, MessageBoxIcon.Information);
             return 2;
         }
 
@@ -101,18 +101,18 @@ internal static class Program
         Application.Run(context);
         return 0;
     }
-    private static int RunWithMessageLoop(System.Func<Task<int>> command)
+    private static int RunWithMessageLoop(Func<Task<int>> command)
     {
         // Stays 1 when the command throws.
         var exitCode = 1;
-        using var pump = new System.Windows.Forms.Control();
+        using var pump = new Control();
         // Forces the window to exist on this thread so continuations can be posted back to it.
-        _ = pump.Handle; // creates the control's handle on this thread
+        _ = pump.Handle;
         using var context = new ApplicationContext();
         // Give the CLI commands a real UI synchronization context. The idle
         // handler removes itself before the command runs, and the message
         // loop ends once the command has finished.
-        System.EventHandler? run = null;
+        EventHandler? run = null;
         run = async (_, _) =>
         {
             // Idle fires repeatedly; unsubscribing first makes the command start only once.
@@ -138,7 +138,6 @@ internal static class Program
 
     private static async Task<int> RunCommandAsync(string[] args)
     {
-
         if (args.Contains("--localization-smoke-test"))
         {
             await LogiOn.UI.LocalizationSmokeTest.RunAsync(GetOption(args, "--output") ?? throw new ArgumentException("--output DIRECTORY is required"));

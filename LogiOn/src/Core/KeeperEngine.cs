@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace LogiOn.Core;
 
 /// <summary>
@@ -16,7 +14,7 @@ public sealed record KeeperSnapshot(
     long Attempts,
     long Successes,
     long Failures,
-    ProbeResult LastResult,
+    ProbeResult? LastResult,
     bool EntitlementAllowed=true,
     string? EntitlementPauseReason=null);
 

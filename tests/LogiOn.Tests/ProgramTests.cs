@@ -7,8 +7,8 @@ using LogiOn.UI;
 
 namespace LogiOn.Tests;
 
-/// <summary>The program's jobs, reached as the program reaches them. Run under Xvfb: they create controls.</summary>
-public sealed class JobTests : TempFolderTest
+/// <summary>The tray start, the windows and the command-line modes, reached as the program reaches them. Run under Xvfb: they create controls.</summary>
+public sealed class ProgramTests : TempFolderTest
 {
     [Fact]
     public void Tray_start_validates_and_saves_settings_logs_reports_licensing_not_configured_and_turns_off_and_on()
