@@ -1,5 +1,3 @@
-using System.Runtime.Versioning;
-
 namespace LogiOn.Core;
 
 public static class TechniqueCatalog{

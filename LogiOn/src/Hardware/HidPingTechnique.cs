@@ -59,7 +59,7 @@ public sealed class HidPingTechnique : IKeepAwakeTechnique, IAsyncDisposable
                 // ever seeing a reply.
                 if (count == 0) throw new DeviceUnavailableException("The dialpad's HID interface closed while waiting for its reply.");
                 if (HidPingProtocol.IsMatchingReply(input.AsSpan(0, count), nonce, out var version, out var revision))
-                    return new(true, $"Dialpad replied: HID++ {version}.{revision}", $"Matched ROOT ping in {timer.ElapsedMilliseconds} ms. {descriptor.Description}. " + "A reply confirms communication, not that firmware sleep is disabled.");
+                    return new(true, $"Dialpad replied: HID++ {version}.{revision}", $"Matched ROOT ping in {timer.ElapsedMilliseconds} ms. {descriptor.Description}. A reply confirms communication, not that firmware sleep is disabled.");
                 if (HidPingProtocol.TryReadError(input.AsSpan(0, count), out var error))
                 {
                     await CloseConnectionAsync().ConfigureAwait(false);
@@ -67,7 +67,6 @@ public sealed class HidPingTechnique : IKeepAwakeTechnique, IAsyncDisposable
                 }
                 // Non-matching input reports are skipped and reading continues until a match, an
                 // error or the deadline.
-                error = null;
             }
         }
         catch (OperationCanceledException)

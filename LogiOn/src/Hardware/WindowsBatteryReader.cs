@@ -26,7 +26,7 @@ public static class WindowsBatteryReader
             // Without a Bluetooth target, a battery is read only when pingable HID interfaces
             // resolve to exactly one container.
             container ??= HidDeviceSelection.TryGetSingleContainer(
-                HidNative.EnumerateDialpads(CancellationToken.None).Where(x => x.CanPing).ToArray().Select(x => x.ContainerId),
+                HidNative.EnumerateDialpads(CancellationToken.None).Where(x => x.CanPing).Select(x => x.ContainerId),
                 null, out var hid, out _) ? hid : null;
             if (container is null) return null;
             return HidNative.ReadCachedBattery(container.Value);

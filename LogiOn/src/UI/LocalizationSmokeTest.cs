@@ -30,7 +30,7 @@ internal static class LocalizationSmokeTest
             L10n.Configure(language);
             foreach (var theme in new[] { ThemePreference.Light, ThemePreference.Dark })
             {
-                var settings = new LogiOn.Core.AppSettings { Language = language, Theme = theme };
+                var settings = new AppSettings { Language = language, Theme = theme };
                 using var advanced = new AdvancedSettingsForm(settings, log, _ => { });
                 using var menu = new TrayMenu(_ => { });
                 advanced.Show();
@@ -58,8 +58,8 @@ internal static class LocalizationSmokeTest
                 var languageBox = Descendants(advanced).OfType<ComboBox>()
                     .Single(x => x.AccessibleName == L10n.T("Language"));
                 AppSettings? selected = null;
-                Action<AppSettings> lifecycle0 = value => selected = value;
-                advanced.SettingsSelected += lifecycle0;
+                Action<AppSettings> recordSelection = value => selected = value;
+                advanced.SettingsSelected += recordSelection;
                 // Picks an entry other than the current language: index 1 for French, index 4
                 // otherwise. The emitted settings must differ only in language and keep technique,
                 // preferred technique and interval unchanged.

@@ -145,7 +145,7 @@ internal sealed class TrayContext : ApplicationContext
             }
             // Started on every tick but RefreshBatteryAsync returns early until its own one-minute
             // window has passed.
-            if ((_batteryTask is null || _batteryTask.IsCompleted)) _batteryTask = RefreshBatteryAsync();
+            if (_batteryTask is null || _batteryTask.IsCompleted) _batteryTask = RefreshBatteryAsync();
             UpdateDisplay();
             // Runs last so the display is already updated before the engine awaits any device
             // request.
@@ -324,13 +324,12 @@ internal sealed class TrayContext : ApplicationContext
         if (_trialReminder.Evaluate(_licensing.View, _uptime.Elapsed))
             _tray.ShowBalloonTip(8000,
                 L10n.T("LogiOn · Trial expired"),
-                L10n.T("Your trial has ended. Please consider purchasing a license."),
+                L10n.T(TrialExpiryReminder.Message),
                 ToolTipIcon.Info);
         // While the trial reminder is highlighted it overrides the engine state in the menu,
         // tooltip and icon.
         if (_trialReminder.Highlighted)
-            state = new TrayState(ActivityState.Paused,
-                "Your trial has ended. Please consider purchasing a license.");
+            state = new TrayState(ActivityState.Paused, TrialExpiryReminder.Message);
         _menu.Update(state, _battery, _settings.Technique != TechniqueKind.Off);
         _tray.Text = _trialReminder.Highlighted
             ? L10n.T("LogiOn · Trial expired")
